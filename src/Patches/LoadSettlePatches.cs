@@ -233,9 +233,13 @@ namespace RaftNpsBridge.Patches
             }
 
             var state = SettleStates.GetOrCreateValue(movement);
-            // Saving resumes as soon as the pieces have gone quiet, even before a hull covers
-            // them. The skipped flag is cleared so the release step does not save a second time.
-            if (state.HasSettled || HavePiecesSettled(__instance, Time.time))
+            var piecesState = PieceStates.GetOrCreateValue(__instance);
+            // Saving resumes once the pieces have gone quiet and, when the hull is built from the
+            // pieces, the last credited hull covers them all. The skipped flag is cleared so the
+            // release step does not save a second time.
+            bool hullCoversPieces = __instance.selectedHullGenerationMode != BasePiecesController.HullGenerationMode.Factory
+                                    || piecesState.LastHullRevision >= piecesState.PieceRevision;
+            if (state.HasSettled || (HavePiecesSettled(__instance, Time.time) && hullCoversPieces))
             {
                 state.HasSkippedSave = false;
                 return true;
