@@ -18,7 +18,7 @@ namespace RaftNpsBridge.Patches
         /// </summary>
         private static bool Prefix(AmmoController __instance)
         {
-            return (UnityEngine.Object)__instance != (UnityEngine.Object)null;
+            return __instance != null;
         }
     }
 }
