@@ -128,8 +128,8 @@ namespace RaftNpsBridge.Patches
             {
                 return;
             }
-            // Points more than 16 m from the exit are unaffected, so loading elsewhere is not held
-            // up.
+            // Points farther than TargetRadiusMetres from the exit are unaffected, so loading
+            // elsewhere is not held up.
             if ((point - _arrival.Target).sqrMagnitude > TargetRadiusMetres * TargetRadiusMetres)
             {
                 return;
